@@ -190,7 +190,7 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
                 if (File.Exists(bcgFileName))
                 {
                     StringBuilder tFile = new StringBuilder();
-                    tFile.AppendFormat("{0}{1}t", Path.GetTempPath(), bcgFileName.Substring(bcgFileName.LastIndexOf('\\') + 1));
+                    tFile.AppendFormat("{0}{1}t", Path.GetTempPath(), Path.GetFileName(bcgFileName));
 
                     tempFileName = tFile.ToString();
 
@@ -230,7 +230,7 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
                     zipFile = null;
 
                     tFile = new StringBuilder();
-                    tFile.AppendFormat("{0}{1}{2}", Path.GetTempPath(), bcgFileName.Substring(bcgFileName.LastIndexOf('\\') + 1), Resources.BackupExt);
+                    tFile.AppendFormat("{0}{1}{2}", Path.GetTempPath(), Path.GetFileName(bcgFileName), Resources.BackupExt);
 
                     currentName = tFile.ToString();
                     if (File.Exists(currentName))
