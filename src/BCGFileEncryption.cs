@@ -200,6 +200,10 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
                     {
                         if (item.Name != Resources.SignFileName)
                         {
+                            md5 = item.Name + ":" + GenerateMD5forZipEntry(zipFile, item);
+
+                            publicString += md5 + Resources.ReturnLine;
+
                             Stream inputStream = zipFile.GetInputStream(item);
 
                             outputStream.PutNextEntry(item);
@@ -208,10 +212,6 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
 
                             outputStream.CloseEntry();
                             inputStream.Close();
-
-                            md5 = item.Name + ":" + GenerateMD5forZipEntry(zipFile, item);
-
-                            publicString += md5 + Resources.ReturnLine;
                         }
                     }
 
