@@ -108,6 +108,15 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
                         }
                     }
 
+                    foreach (string signedMD5 in currentBCGFileMD5)
+                    {
+                        if (zipFile.FindEntry(signedMD5.Substring(0, signedMD5.LastIndexOf(':')), false) < 0)
+                        {
+                            errorMessage = string.Format(Resources.SignedWrong, bcgFileName);
+                            return false;
+                        }
+                    }
+
                     return true;
                 }
                 else

@@ -83,7 +83,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CheckRejectsAWrongKeyAndChangedOrAddedEntries()
+        public void CheckRejectsAWrongKeyAndChangedAddedOrRemovedEntries()
         {
             string signed = MakeArchive("main.py", "print(1)", "data.txt", "hello");
             string errorMessage;
@@ -91,12 +91,15 @@ namespace Tests
             string signature = ReadEntry(signed, "Signature.pubkey");
             string changed = MakeArchive("main.py", "print(2)", "data.txt", "hello", "Signature.pubkey", signature);
             string added = MakeArchive("main.py", "print(1)", "data.txt", "hello", "new.py", "", "Signature.pubkey", signature);
+            string removed = MakeArchive("main.py", "print(1)", "Signature.pubkey", signature);
 
             Assert.False(encryption.Check(signed, "other key", out errorMessage));
             Assert.StartsWith("Error in DecryptString", errorMessage);
             Assert.False(encryption.Check(changed, "secret", out errorMessage));
             Assert.Equal("Md5 value has been changed.", errorMessage);
             Assert.False(encryption.Check(added, "secret", out errorMessage));
+            Assert.Equal("Md5 value has been changed.", errorMessage);
+            Assert.False(encryption.Check(removed, "secret", out errorMessage));
             Assert.Equal("Md5 value has been changed.", errorMessage);
         }
 
