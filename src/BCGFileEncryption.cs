@@ -190,7 +190,7 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
         {
             errorMessage = "";
             string publicString = "";
-            string md5, tempFileName, currentName;
+            string md5, tempFileName = null, currentName;
             ZipFile zipFile = null;
             ZipOutputStream outputStream = null;
 
@@ -281,6 +281,10 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
                 if (zipFile != null)
                 {
                     zipFile.Close();
+                }
+                if (File.Exists(tempFileName))
+                {
+                    File.Delete(tempFileName);
                 }
             }
         }
