@@ -174,9 +174,11 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
             {
                 System.Diagnostics.EventLog.CreateEventSource(source, "Application");
             }
-            System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
-            eventLog.Source = source;
-            eventLog.WriteEntry(eventDetails);
+            using (System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog())
+            {
+                eventLog.Source = source;
+                eventLog.WriteEntry(eventDetails);
+            }
         }
 
         /// <summary>
