@@ -527,11 +527,11 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
         {
             MemoryStream inputStream = null;
             MemoryStream outStream = null;
-            CryptoStream outputStream = null;
+            CryptoStream cryptoStream = null;
 
             try
             {
-                string cipherString = "";
+                string plainString = "";
                 byte[] key;
                 byte[] initVector;
                 byte[] memoryStreamBytes;
@@ -555,25 +555,25 @@ namespace torneTec.RealTimeTesting.RealTimeTestManagerServer.BelsaVel
 
                 inputStream.Position = 0;
 
-                outputStream = new CryptoStream(inputStream, 
+                cryptoStream = new CryptoStream(inputStream, 
                     myRijndaelManaged.CreateDecryptor(key, initVector),
                     CryptoStreamMode.Read);
 
-                while ((data = outputStream.ReadByte()) != -1)
+                while ((data = cryptoStream.ReadByte()) != -1)
                 {
                     outStream.WriteByte((byte)data);
                 }
 
-                outputStream.Close();
+                cryptoStream.Close();
                 outStream.Close();
                 inputStream.Close();
 
                 memoryStreamBytes = outStream.ToArray();
-                cipherString = Encoding.Unicode.GetString(memoryStreamBytes);
+                plainString = Encoding.Unicode.GetString(memoryStreamBytes);
 
                 string[] separators = new string[] {Resources.ReturnLine};
 
-                return cipherString.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+                return plainString.Split(separators, StringSplitOptions.RemoveEmptyEntries);
 
             }
             catch (CryptographicException err)
